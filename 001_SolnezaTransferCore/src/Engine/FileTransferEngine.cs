@@ -258,6 +258,7 @@ public sealed class FileTransferEngine : IDisposable
                 totalReceived += resumeOffset;
 
                 await using var fs = new FileStream(tempPath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None, 256 * 1024, useAsync: true);
+                fs.SetLength(resumeOffset);
                 fs.Seek(resumeOffset, SeekOrigin.Begin);
 
                 while (fileReceived < header.FileSize)
