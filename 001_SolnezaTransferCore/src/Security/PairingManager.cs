@@ -28,13 +28,12 @@ public sealed class PairingManager
     }
 
     // Le nouveau code remplace l'ancien, qui n'est plus accepté.
-    public string GenerateNewPairingCode()
+    public void GenerateNewPairingCode()
     {
         lock (_lock)
         {
             CurrentPairingCode = RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("D6");
             PairingCodeExpiresAtUtc = DateTime.UtcNow + CodeValidity;
-            return CurrentPairingCode;
         }
     }
 
