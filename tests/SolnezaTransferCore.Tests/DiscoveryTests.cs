@@ -21,10 +21,13 @@ public class DiscoveryTests
     }
 
     [Fact]
-    public async Task TwoServicesSeeEachOtherButNotThemselvesAndRestart()
+    public async Task TwoServicesSeeEachOtherButNotThemselvesAndRestartAfterFailedStart()
     {
         using var a = new LanDiscoveryService("disc-a", "Poste A", 5001, "EMPREINTE-A");
         using var b = new LanDiscoveryService("disc-b", "Poste B", 5002, "EMPREINTE-B");
+        // Port tenu par un autre programme : Start échoue, puis réussit une fois le port libéré.
+        using (new UdpClient(new IPEndPoint(IPAddress.Any, LanDiscoveryService.DiscoveryPort)))
+            Assert.Throws<SocketException>(a.Start);
         a.Start();
         b.Start();
 

@@ -48,15 +48,14 @@ public class TransferTests
     }
 
     [Fact]
-    public async Task UnpairedSenderOrUnconfirmedOfferIsRejected()
+    public async Task UnpairedPeerOrUnconfirmedOfferIsRejected()
     {
         using var p = new Peers();
         var alerts = new ConcurrentQueue<string>();
         p.A.SecurityAlert += alerts.Enqueue;
-        var unpaired = await p.SendAsync(("a.txt", new byte[] { 1 }));
-        Assert.Equal(TransferState.Rejected, unpaired.FinalState);
-        Assert.Equal("Appareil non appairé. Veuillez d'abord appairer cet appareil.", unpaired.ErrorMessage);
-        Assert.Contains(alerts, a => a.Contains("Connexion inconnue refusée"));
+        // B ne connaît pas encore A : il refuse son certificat avant d'envoyer quoi que ce soit.
+        Assert.Equal(TransferState.Failed, (await p.SendAsync(("a.txt", new byte[] { 1 }))).FinalState);
+        Assert.DoesNotContain(alerts, a => a.Contains("Connexion inconnue refusée"));
 
         Assert.True(await p.PairAsync());
         foreach (var handler in new Func<TransferOfferEventArgs, Task<bool>>?[] { null, _ => Task.FromResult(false) })
@@ -66,6 +65,13 @@ public class TransferTests
             Assert.Equal(TransferState.Rejected, report.FinalState);
             Assert.Equal("Transfert refusé par l'utilisateur.", report.ErrorMessage);
         }
+
+        // A ne reconnaît plus le certificat de B.
+        p.A.PairingManager.AddOrUpdatePairedDevice(new PairedDevice { DeviceId = p.B.DeviceId, DeviceName = "B", CertificateFingerprint = "00" });
+        var unpaired = await p.SendAsync(("a.txt", new byte[] { 1 }));
+        Assert.Equal(TransferState.Rejected, unpaired.FinalState);
+        Assert.Equal("Appareil non appairé. Veuillez d'abord appairer cet appareil.", unpaired.ErrorMessage);
+        Assert.Contains(alerts, a => a.Contains("Connexion inconnue refusée"));
         Assert.False(File.Exists(p.Received("a.txt")));
     }
 

@@ -40,7 +40,9 @@ public sealed class LanDiscoveryService : IDisposable
         // ReuseAddress must be set before Bind to take effect; it lets other sockets share this
         // port.
         _udpClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-        _udpClient.Client.Bind(new IPEndPoint(IPAddress.Any, DiscoveryPort));
+        // Si le port est pris, tout est libéré pour qu'un Start suivant puisse réessayer.
+        try { _udpClient.Client.Bind(new IPEndPoint(IPAddress.Any, DiscoveryPort)); }
+        catch { Stop(); throw; }
         _udpClient.EnableBroadcast = true;
 
         _ = Task.Run(() => ListenLoopAsync(_cts.Token));
@@ -49,8 +51,8 @@ public sealed class LanDiscoveryService : IDisposable
 
     public IReadOnlyList<DeviceInfo> GetDiscoveredDevices()
     {
-        // Stale peers are dropped only when the list is read. Fifteen seconds is about five missed
-        // three-second broadcasts.
+        // Stale peers are dropped when the list is read, on each packet and each broadcast.
+        // Fifteen seconds is about five missed three-second broadcasts.
         var threshold = DateTime.UtcNow.AddSeconds(-15);
         foreach (var kvp in _discovered)
         {
@@ -80,6 +82,8 @@ public sealed class LanDiscoveryService : IDisposable
             {
                 if (_udpClient != null)
                     await _udpClient.SendAsync(bytes, bytes.Length, endpoint);
+                // Sans ce rappel, un appareil parti resterait affiché tant qu'aucun paquet n'arrive.
+                DevicesUpdated?.Invoke(GetDiscoveredDevices());
             }
             catch { }
             try { await Task.Delay(3000, ct); } catch (OperationCanceledException) { break; }
@@ -122,7 +126,8 @@ public sealed class LanDiscoveryService : IDisposable
                 };
                 // Keyed by DeviceId, so a peer that changes address replaces its old entry.
                 _discovered[id] = device;
-                // Fires on the listener task for every accepted packet, repeats included.
+                // Fires on the listener task for every accepted packet, repeats included, and on
+                // the broadcast task after each broadcast.
                 DevicesUpdated?.Invoke(GetDiscoveredDevices());
             }
             catch (OperationCanceledException) { break; }

@@ -317,6 +317,7 @@ public sealed class FileTransferEngine : IDisposable
             if (report.FinalState != TransferState.Completed || report.SucceededFiles == 0)
                 report.Sha256Verified = false;
             _activeTransfers.TryRemove(transferId, out _);
+            ctrl.Cts.Dispose();
             sw.Stop();
             report.CompletedAtUtc = DateTime.UtcNow;
             report.TotalBytesTransferred = totalReceived;
@@ -396,7 +397,7 @@ public sealed class FileTransferEngine : IDisposable
             using var ssl = new SslStream(client.GetStream(), leaveInnerStreamOpen: false, (_, cert, _, _) =>
             {
                 if (cert is null) return false;
-                if (paired is null || string.IsNullOrEmpty(paired.CertificateFingerprint)) return true;
+                if (paired is null || string.IsNullOrEmpty(paired.CertificateFingerprint)) return false;
                 return string.Equals(TlsCertificateManager.ComputeFingerprint(cert), paired.CertificateFingerprint, StringComparison.OrdinalIgnoreCase);
             }, (_, _, _, _, _) => CertificateManager.Certificate);
 
@@ -490,6 +491,7 @@ public sealed class FileTransferEngine : IDisposable
             if (report.FinalState != TransferState.Completed || report.SucceededFiles == 0)
                 report.Sha256Verified = false;
             _activeTransfers.TryRemove(transferId, out _);
+            ctrl.Cts.Dispose();
             sw.Stop();
             report.CompletedAtUtc = DateTime.UtcNow;
             report.TotalBytesTransferred = totalSent;
