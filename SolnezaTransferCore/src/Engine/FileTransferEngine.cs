@@ -110,10 +110,10 @@ public sealed class FileTransferEngine : IDisposable
 
                 switch (first.Type)
                 {
-                    case "PAIR_REQUEST":
+                    case MessageTypes.PairRequest:
                         await HandlePairRequestAsync(sslStream, first, serverCt);
                         break;
-                    case "TRANSFER_OFFER":
+                    case MessageTypes.TransferOffer:
                         await HandleTransferOfferAsync(sslStream, first, serverCt);
                         break;
                 }
@@ -132,7 +132,7 @@ public sealed class FileTransferEngine : IDisposable
             SecurityAlert?.Invoke($"Tentative d'appairage refusée depuis {req.DeviceName} ({req.DeviceId}) : code invalide.");
             await FrameIO.WriteControlAsync(ssl, new ControlMessage
             {
-                Type = "PAIR_RESPONSE", Accepted = false,
+                Type = MessageTypes.PairResponse, Accepted = false,
                 Reason = "Code d'appairage invalide ou expiré."
             }, ct);
             return;
@@ -150,7 +150,7 @@ public sealed class FileTransferEngine : IDisposable
 
         await FrameIO.WriteControlAsync(ssl, new ControlMessage
         {
-            Type = "PAIR_RESPONSE", Accepted = true,
+            Type = MessageTypes.PairResponse, Accepted = true,
             DeviceId = DeviceId, DeviceName = DeviceName, Platform = DevicePlatform.Windows,
             Fingerprint = CertificateManager.FingerprintSha256
         }, ct);
@@ -168,7 +168,7 @@ public sealed class FileTransferEngine : IDisposable
             SecurityAlert?.Invoke($"Connexion inconnue refusée : {remoteName} ({remoteId}).");
             await FrameIO.WriteControlAsync(ssl, new ControlMessage
             {
-                Type = "TRANSFER_REJECT", TransferId = offer.TransferId,
+                Type = MessageTypes.TransferReject, TransferId = offer.TransferId,
                 Reason = "Appareil non appairé. Veuillez d'abord appairer cet appareil."
             }, ct);
             return;
@@ -180,7 +180,7 @@ public sealed class FileTransferEngine : IDisposable
         {
             await FrameIO.WriteControlAsync(ssl, new ControlMessage
             {
-                Type = "TRANSFER_REJECT", TransferId = offer.TransferId,
+                Type = MessageTypes.TransferReject, TransferId = offer.TransferId,
                 Reason = $"Espace disque insuffisant ({available / 1024 / 1024} Mo disponibles)."
             }, ct);
             return;
@@ -203,7 +203,7 @@ public sealed class FileTransferEngine : IDisposable
         {
             await FrameIO.WriteControlAsync(ssl, new ControlMessage
             {
-                Type = "TRANSFER_REJECT", TransferId = offer.TransferId,
+                Type = MessageTypes.TransferReject, TransferId = offer.TransferId,
                 Reason = "Transfert refusé par l'utilisateur."
             }, ct);
             return;
@@ -213,7 +213,7 @@ public sealed class FileTransferEngine : IDisposable
         var ctrl = new TransferControl(ct);
         _activeTransfers[transferId] = ctrl;
 
-        await FrameIO.WriteControlAsync(ssl, new ControlMessage { Type = "TRANSFER_ACCEPT", TransferId = transferId }, ctrl.Cts.Token);
+        await FrameIO.WriteControlAsync(ssl, new ControlMessage { Type = MessageTypes.TransferAccept, TransferId = transferId }, ctrl.Cts.Token);
 
         var report = new TransferReport
         {
@@ -234,15 +234,15 @@ public sealed class FileTransferEngine : IDisposable
             for (int i = 0; i < files.Count; i++)
             {
                 var header = await FrameIO.ReadControlAsync(ssl, ctrl.Cts.Token);
-                if (header is null || header.Type == "CANCEL") { report.FinalState = TransferState.Cancelled; break; }
-                if (header.Type != "FILE_HEADER") throw new InvalidDataException("FILE_HEADER attendu.");
+                if (header is null || header.Type == MessageTypes.Cancel) { report.FinalState = TransferState.Cancelled; break; }
+                if (header.Type != MessageTypes.FileHeader) throw new InvalidDataException("FILE_HEADER attendu.");
 
                 var destPath = PathSanitizer.ResolveSafeDestinationPath(ReceiveDirectory, header.RelativePath ?? header.FileId ?? "fichier");
                 var finalPath = PathSanitizer.ApplyDuplicatePolicy(destPath, DuplicatePolicy);
                 if (finalPath is null)
                 {
-                    await FrameIO.WriteControlAsync(ssl, new ControlMessage { Type = "RESUME_INFO", FileId = header.FileId, ResumeOffset = header.FileSize }, ctrl.Cts.Token);
-                    await FrameIO.WriteControlAsync(ssl, new ControlMessage { Type = "FILE_ACK", FileId = header.FileId, Accepted = true }, ctrl.Cts.Token);
+                    await FrameIO.WriteControlAsync(ssl, new ControlMessage { Type = MessageTypes.ResumeInfo, FileId = header.FileId, ResumeOffset = header.FileSize }, ctrl.Cts.Token);
+                    await FrameIO.WriteControlAsync(ssl, new ControlMessage { Type = MessageTypes.FileAck, FileId = header.FileId, Accepted = true }, ctrl.Cts.Token);
                     report.SucceededFiles++;
                     continue;
                 }
@@ -252,7 +252,7 @@ public sealed class FileTransferEngine : IDisposable
                 long resumeOffset = File.Exists(tempPath) ? new FileInfo(tempPath).Length : 0;
                 if (resumeOffset > header.FileSize) resumeOffset = 0;
 
-                await FrameIO.WriteControlAsync(ssl, new ControlMessage { Type = "RESUME_INFO", FileId = header.FileId, ResumeOffset = resumeOffset }, ctrl.Cts.Token);
+                await FrameIO.WriteControlAsync(ssl, new ControlMessage { Type = MessageTypes.ResumeInfo, FileId = header.FileId, ResumeOffset = resumeOffset }, ctrl.Cts.Token);
 
                 long fileReceived = resumeOffset;
                 totalReceived += resumeOffset;
@@ -269,7 +269,7 @@ public sealed class FileTransferEngine : IDisposable
                     if (frame.Value.Type == FrameType.ControlJson)
                     {
                         var ctrlMsg = JsonSerializer.Deserialize<ControlMessage>(frame.Value.Payload);
-                        if (ctrlMsg?.Type == "CANCEL") throw new OperationCanceledException();
+                        if (ctrlMsg?.Type == MessageTypes.Cancel) throw new OperationCanceledException();
                         continue;
                     }
                     await fs.WriteAsync(frame.Value.Payload, ctrl.Cts.Token);
@@ -285,7 +285,7 @@ public sealed class FileTransferEngine : IDisposable
                     report.Sha256Verified = false;
                     report.FailedFiles++;
                     File.Delete(tempPath);
-                    await FrameIO.WriteControlAsync(ssl, new ControlMessage { Type = "FILE_ACK", FileId = header.FileId, Accepted = false, Reason = "Échec de vérification SHA-256." }, ctrl.Cts.Token);
+                    await FrameIO.WriteControlAsync(ssl, new ControlMessage { Type = MessageTypes.FileAck, FileId = header.FileId, Accepted = false, Reason = "Échec de vérification SHA-256." }, ctrl.Cts.Token);
                     continue;
                 }
 
@@ -294,7 +294,7 @@ public sealed class FileTransferEngine : IDisposable
                 report.SucceededFiles++;
                 report.FileNames.Add(Path.GetFileName(finalPath));
 
-                await FrameIO.WriteControlAsync(ssl, new ControlMessage { Type = "FILE_ACK", FileId = header.FileId, Accepted = true }, ctrl.Cts.Token);
+                await FrameIO.WriteControlAsync(ssl, new ControlMessage { Type = MessageTypes.FileAck, FileId = header.FileId, Accepted = true }, ctrl.Cts.Token);
             }
 
             if (report.FinalState != TransferState.Cancelled)
@@ -342,7 +342,7 @@ public sealed class FileTransferEngine : IDisposable
         await ssl.AuthenticateAsClientAsync(ipAddress, new X509CertificateCollection { CertificateManager.Certificate }, SslProtocols.Tls12 | SslProtocols.Tls13, false);
         await FrameIO.WriteControlAsync(ssl, new ControlMessage
         {
-            Type = "PAIR_REQUEST", DeviceId = DeviceId, DeviceName = DeviceName,
+            Type = MessageTypes.PairRequest, DeviceId = DeviceId, DeviceName = DeviceName,
             Platform = DevicePlatform.Windows, Fingerprint = CertificateManager.FingerprintSha256,
             PairingCode = pairingCode
         }, ct);
@@ -405,14 +405,14 @@ public sealed class FileTransferEngine : IDisposable
 
             await FrameIO.WriteControlAsync(ssl, new ControlMessage
             {
-                Type = "TRANSFER_OFFER", TransferId = transferId,
+                Type = MessageTypes.TransferOffer, TransferId = transferId,
                 DeviceId = DeviceId, DeviceName = DeviceName, Platform = DevicePlatform.Windows,
                 Fingerprint = CertificateManager.FingerprintSha256,
                 Files = items
             }, ctrl.Cts.Token);
 
             var response = await FrameIO.ReadControlAsync(ssl, ctrl.Cts.Token);
-            if (response is null || response.Type != "TRANSFER_ACCEPT")
+            if (response is null || response.Type != MessageTypes.TransferAccept)
             {
                 report.FinalState = TransferState.Rejected;
                 report.ErrorMessage = response?.Reason ?? "Transfert refusé.";
@@ -431,7 +431,7 @@ public sealed class FileTransferEngine : IDisposable
 
                 await FrameIO.WriteControlAsync(ssl, new ControlMessage
                 {
-                    Type = "FILE_HEADER", FileId = item.FileId,
+                    Type = MessageTypes.FileHeader, FileId = item.FileId,
                     RelativePath = relPath, FileSize = item.SizeBytes, Sha256 = hash
                 }, ctrl.Cts.Token);
 
